@@ -1,0 +1,104 @@
+using System;
+using System.Runtime.InteropServices;
+
+public class PinnedBuffer : IDisposable
+{
+    private unsafe NativeContext* dn;
+
+    public unsafe PinnedBuffer(byte[] b)
+    {
+        NativeBuffer* ptr;
+        NativeContext* ptr2;
+        NativeBuffer* ptr3;
+        NativeContext* ptr4;
+        int length;
+        IntPtr source;
+        // The array stays pinned until the native context has been built, so the address stored in
+        // the record stays valid during that call.
+        GCHandle handle = GCHandle.Alloc(b, GCHandleType.Pinned);
+        ptr = (NativeBuffer*)Module1.du(8u);
+        bool success = false;
+        try
+        {
+            if (ptr != null)
+            {
+                // The 8-byte record holds the pinned address as a 32-bit value at offset 0 and the
+                // array length at offset 4. For example, a 100-byte array stores 100 at offset 4.
+                source = handle.AddrOfPinnedObject();
+                length = b.Length;
+                *(int*)ptr = source.ToInt32();
+                *(int*)((byte*)ptr + 4) = length;
+                ptr3 = ptr;
+            }
+            else
+            {
+                ptr3 = null;
+            }
+            success = true;
+        }
+        finally
+        {
+            // This runs only when the try block threw before success was set.
+            if (!success)
+            {
+                Module1.a((void*)ptr);
+            }
+        }
+        ptr2 = (NativeContext*)Module1.du(32u);
+        bool success2 = false;
+        try
+        {
+            if (ptr2 != null)
+            {
+                ptr4 = Module1.a(ptr2, ptr3);
+            }
+            else
+            {
+                ptr4 = null;
+            }
+            success2 = true;
+        }
+        finally
+        {
+            if (!success2)
+            {
+                Module1.a((void*)ptr2);
+            }
+        }
+        // dn is null when either allocation returned null. DestroyNative and Dispose2 both check
+        // for this.
+        dn = ptr4;
+        // The pin and the record are released only after Module1.a(ptr2, ptr3) has returned.
+        handle.Free();
+        Module1.a((void*)ptr3);
+    }
+
+    private unsafe void DestroyNative()
+    {
+        NativeContext* ptr = dn;
+        if (ptr != null)
+        {
+            Module1.a(ptr);
+            Module1.a((void*)ptr);
+        }
+    }
+
+    protected unsafe virtual void Dispose2([MarshalAs(UnmanagedType.U1)] bool dispose)
+    {
+        if (dispose)
+        {
+            NativeContext* ptr = dn;
+            if (ptr != null)
+            {
+                Module1.a(ptr);
+                Module1.a((void*)ptr);
+            }
+        }
+    }
+
+    public void Dispose()
+    {
+        Dispose2(dispose: true);
+        GC.SuppressFinalize(this);
+    }
+}
