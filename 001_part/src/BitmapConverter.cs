@@ -613,8 +613,8 @@ public partial class BitmapConverter
 				
 				for (lattice_top = 0; lattice_top < lattice_height; lattice_top++) {
 					// Each block row begins 8 scanlines further down, so the row offset is 8 *
-					// stride bytes; ToInt32 truncates pointers wider than 32 bits.
-					ptr = (byte*)(bmp_data.Scan0.ToInt32() + lattice_top * 8 * lattice_in_width);
+					// stride bytes; ToInt64 keeps the whole pointer on 64-bit machines.
+					ptr = (byte*)(bmp_data.Scan0.ToInt64() + lattice_top * 8 * lattice_in_width);
 					
 					for (lattice_left = 0; lattice_left < lattice_width; lattice_left++) {
 						NativeBridge.Transform(ptr, lattice_in_width, (short*)ptrL);
@@ -816,10 +816,10 @@ public partial class BitmapConverter
 			for (y = 0; y <= loopTo; y++) {
 				IntPtr intSrcPtr1 = data2.Scan0;
 				int srcOffset = data2.Stride * y;
-				ptr1 = (byte*)(intSrcPtr1.ToInt32() + srcOffset);
+				ptr1 = (byte*)(intSrcPtr1.ToInt64() + srcOffset);
 				IntPtr intSrcPtr2 = data1.Scan0;
 				int dstOffset = data1.Stride * y;
-				ptr2 = (byte*)(intSrcPtr2.ToInt32() + dstOffset);
+				ptr2 = (byte*)(intSrcPtr2.ToInt64() + dstOffset);
 				int loopTo1 = lattice_width - 1;
 				
 				for (index = 0; index <= loopTo1; index++) {
@@ -853,10 +853,10 @@ public partial class BitmapConverter
 			for (y = 0; y <= loopTo2; y++) {
 				IntPtr intSrcPtr1 = data2.Scan0;
 				int srcOffset = data2.Stride * y;
-				ptr2 = (byte*)(intSrcPtr1.ToInt32() + srcOffset);
+				ptr2 = (byte*)(intSrcPtr1.ToInt64() + srcOffset);
 				IntPtr intSrcPtr2 = data1.Scan0;
 				int dstOffset = data1.Stride * y;
-				ptr1 = (byte*)(intSrcPtr2.ToInt32() + dstOffset);
+				ptr1 = (byte*)(intSrcPtr2.ToInt64() + dstOffset);
 				int loopTo3 = lattice_width - 1;
 				
 				for (loop_counter = 0; loop_counter <= loopTo3; loop_counter++) {
@@ -872,6 +872,29 @@ public partial class BitmapConverter
 			}
 		}
 		
+		Source.UnlockBits(data2);
+		CloneImage.UnlockBits(data1);
+		return CloneImage;
+	}
+
+	/// <summary>
+	/// Writes the high byte of each 16-bit grayscale sample into B, G and R.
+	/// </summary>
+	private static unsafe Bitmap GrayScaleToRgb24(Bitmap Source)
+	{
+		var rect = new Rectangle(0, 0, Source.Width, Source.Height);
+		var CloneImage = new Bitmap(Source.Width, Source.Height, PixelFormat.Format24bppRgb);
+		BitmapData data2 = Source.LockBits(rect, ImageLockMode.ReadOnly, Source.PixelFormat);
+		BitmapData data1 = CloneImage.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+
+		for (int y = 0; y < Source.Height; y++) {
+			ushort* ptr1 = (ushort*)((byte*)data2.Scan0.ToPointer() + data2.Stride * y);
+			byte* ptr2 = (byte*)data1.Scan0.ToPointer() + data1.Stride * y;
+			for (int x = 0; x < Source.Width; x++) {
+				ptr2[3 * x] = ptr2[3 * x + 1] = ptr2[3 * x + 2] = (byte)(ptr1[x] >> 8);
+			}
+		}
+
 		Source.UnlockBits(data2);
 		CloneImage.UnlockBits(data1);
 		return CloneImage;

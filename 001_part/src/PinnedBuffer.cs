@@ -16,18 +16,18 @@ public class PinnedBuffer : IDisposable
         // The array stays pinned until the native context has been built, so the address stored in
         // the record stays valid during that call.
         GCHandle handle = GCHandle.Alloc(b, GCHandleType.Pinned);
-        ptr = (NativeBuffer*)Module1.du(8u);
+        ptr = (NativeBuffer*)ProcessingGeneralModule.Allocate((uint)sizeof(NativeBuffer));
         bool success = false;
         try
         {
             if (ptr != null)
             {
-                // The 8-byte record holds the pinned address as a 32-bit value at offset 0 and the
-                // array length at offset 4. For example, a 100-byte array stores 100 at offset 4.
+                // The record holds the pinned address as a pointer-sized value and the array
+                // length after it. For example, a 100-byte array stores 100 as its length.
                 source = handle.AddrOfPinnedObject();
                 length = b.Length;
-                *(int*)ptr = source.ToInt32();
-                *(int*)((byte*)ptr + 4) = length;
+                ptr->Address = (byte*)source.ToPointer();
+                ptr->Length = length;
                 ptr3 = ptr;
             }
             else
@@ -41,16 +41,16 @@ public class PinnedBuffer : IDisposable
             // This runs only when the try block threw before success was set.
             if (!success)
             {
-                Module1.a((void*)ptr);
+                ProcessingGeneralModule.Release((void*)ptr);
             }
         }
-        ptr2 = (NativeContext*)Module1.du(32u);
+        ptr2 = (NativeContext*)ProcessingGeneralModule.Allocate(32u);
         bool success2 = false;
         try
         {
             if (ptr2 != null)
             {
-                ptr4 = Module1.a(ptr2, ptr3);
+                ptr4 = ProcessingGeneralModule.ConstructContext(ptr2, ptr3);
             }
             else
             {
@@ -62,15 +62,15 @@ public class PinnedBuffer : IDisposable
         {
             if (!success2)
             {
-                Module1.a((void*)ptr2);
+                ProcessingGeneralModule.Release((void*)ptr2);
             }
         }
         // dn is null when either allocation returned null. DestroyNative and Dispose2 both check
         // for this.
         dn = ptr4;
-        // The pin and the record are released only after Module1.a(ptr2, ptr3) has returned.
+        // The pin and the record are released only after ProcessingGeneralModule.ConstructContext(ptr2, ptr3) has returned.
         handle.Free();
-        Module1.a((void*)ptr3);
+        ProcessingGeneralModule.Release((void*)ptr3);
     }
 
     private unsafe void DestroyNative()
@@ -78,8 +78,8 @@ public class PinnedBuffer : IDisposable
         NativeContext* ptr = dn;
         if (ptr != null)
         {
-            Module1.a(ptr);
-            Module1.a((void*)ptr);
+            ProcessingGeneralModule.DestructContext(ptr);
+            ProcessingGeneralModule.Release((void*)ptr);
         }
     }
 
@@ -90,8 +90,8 @@ public class PinnedBuffer : IDisposable
             NativeContext* ptr = dn;
             if (ptr != null)
             {
-                Module1.a(ptr);
-                Module1.a((void*)ptr);
+                ProcessingGeneralModule.DestructContext(ptr);
+                ProcessingGeneralModule.Release((void*)ptr);
             }
         }
     }
