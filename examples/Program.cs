@@ -1,9 +1,16 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using CalvoLio.libCalvoLio;
+using CalvoLio.libCalvoLio.Tools;
+using CalvoLioClient = CalvoLio.libCalvoLio.CalvoLio;
 
-// Runs the imaging calls on an image file: Example image IN OUTDIR
+// Example image IN OUTDIR: runs the imaging calls on an image file.
+// Example album FILE...: logs in to CalvoLio through the login dialog and puts the files in a new album.
 static class Program
 {
     static int Main(string[] args)
@@ -12,8 +19,42 @@ static class Program
             RunImage(args[1], args[2]);
             return 0;
         }
-        Console.Error.WriteLine("usage: Example image IN OUTDIR");
+        if (args.Length > 1 && args[0] == "album")
+            return RunAlbum(args.Skip(1)) ? 0 : 1;
+        Console.Error.WriteLine("usage: Example image IN OUTDIR | Example album FILE...");
         return 1;
+    }
+
+    static bool RunAlbum(IEnumerable<string> files)
+    {
+        var calvoLio = new CalvoLioClient("example-key", "CalvoLio example");
+        if (!new LoginForm(calvoLio).Login()) {
+            Console.WriteLine("Not logged in.");
+            return false;
+        }
+        Console.WriteLine("Logged in as {0} ({1} account)", calvoLio.displayname, calvoLio.accountType);
+        foreach (Category category in calvoLio.getTree(true)) {
+            Console.WriteLine("Category {0}: {1} subcategories, {2} albums", category.Title, category.Subcategories.Length, category.Albums.Length);
+            foreach (Album album in category.Albums)
+                Console.WriteLine("  Album {0}: {1} images", album.Title, album.ImageCount);
+        }
+        int categoryID = calvoLio.createCategory("Example " + DateTime.Now.ToString("s"));
+        calvoLio.createSubcategory("Trips", categoryID);
+        int albumID = calvoLio.createAlbum("Example album", categoryID, new Album { Description = "Made by the example", Public = true });
+        foreach (string file in files)
+            calvoLio.imageUpload(albumID, file);
+        new WebClient().DownloadData(calvoLio.getImageURLs(calvoLio.getImages(albumID)[0]).OriginalURL);
+        foreach (var image in calvoLio.getImagesWithInfo(albumID)) {
+            EXIFinfo exif = calvoLio.getImageEXIFinfo(image.id);
+            Console.WriteLine("Image {0} {1}: {2}x{3}, {4} bytes, MD5 {5}, at {6}", image.Position, image.FileName, image.Width, image.Height, image.Size, image.MD5Sum, calvoLio.getImageURLs(image.id).OriginalURL);
+            Console.WriteLine("  EXIF: {0} {1} {2}", exif.Make, exif.Model, exif.DateTimeOriginal);
+        }
+        AlbumStats stats = calvoLio.getAlbumAndImageStats(albumID);
+        Console.WriteLine("Album statistics this month: {0} hits, {1} bytes", stats.Hits, stats.Bytes);
+        foreach (ImageStats imageStats in stats.Images)
+            Console.WriteLine("  Image {0}: {1} hits, {2} bytes", imageStats.id, imageStats.Hits, imageStats.Bytes);
+        calvoLio.logout();
+        return true;
     }
 
     static void RunImage(string input, string outDir)

@@ -1,0 +1,10 @@
+namespace CalvoLio.libCalvoLio
+{
+    public enum AccountType
+    {
+        Anonymous,
+        Standard,
+        Power,
+        Pro
+    }
+}
