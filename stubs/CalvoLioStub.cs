@@ -20,7 +20,9 @@ namespace CalvoLioStub
 {
     public class Service
     {
+#pragma warning disable CS0649 // the accounts are filled from accounts.json
         class Account { public string EMail, Password, NickName, DisplayName, AccountType; public int FileSizeLimit, Id; public string PasswordHash; }
+#pragma warning restore CS0649
         class Category { public int Id, User; public string Name; }
         class Subcategory { public int Id, Category; public string Name; }
         class Album { public int Id, User, Category; public string Title, Description = "", Keywords = ""; public bool Public; }
