@@ -24,12 +24,13 @@ public class LoginFormTests : IDisposable
     // Opens the dialog, lets fill set its controls once it is shown, then presses OK.
     private static bool Login(CalvoLioClient calvoLio, Action<Control.ControlCollection> fill)
     {
-        var form = new LoginForm(calvoLio);
-        form.Shown += (sender, e) => {
-            fill(form.Controls);
-            ((Button)form.Controls["buttonOK"]).PerformClick();
-        };
-        return form.Login();
+        using (var form = new LoginForm(calvoLio)) {
+            form.Shown += (sender, e) => {
+                fill(form.Controls);
+                ((Button)form.Controls["buttonOK"]).PerformClick();
+            };
+            return form.Login();
+        }
     }
 
     private static CalvoLioClient LoginWithPassword(bool remember)

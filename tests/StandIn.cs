@@ -8,7 +8,7 @@ using CalvoLioStub;
 // that use it share one collection, so that none changes the address while another runs.
 public sealed class StandIn : IDisposable
 {
-    public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string Folder = Path.GetDirectoryName(typeof(StandIn).Assembly.Location);
     private readonly Service service;
 
     public StandIn()
