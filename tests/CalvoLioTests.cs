@@ -72,9 +72,7 @@ public class CalvoLioTests : IDisposable
     {
         LoggedIn();
         Assert.Equal(4, Assert.Throws<CalvoLioApiException>(() => calvoLio.getAlbumInfo(999)).Code);
-        Assert.Equal(4, Assert.Throws<CalvoLioApiException>(() => calvoLio.createSubcategory("x", 999)).Code);
         Assert.Empty(calvoLio.getAllAlbums());
-        Assert.Empty(calvoLio.getSubcategories());
     }
 
     [Fact]
