@@ -422,9 +422,9 @@ namespace CalvoLioStub
         object Stats(int id, List<Image> counted, NameValueCollection q, bool heavy)
         {
             int month = Int(q, "Month"), year = Int(q, "Year");
-            Func<Image, List<Hit>> of = image => hits.Where(h => h.Image == image.Id && h.When.Month == month && h.When.Year == year).ToList();
+            List<Hit> found = hits.Where(h => counted.Exists(i => i.Id == h.Image) && h.When.Month == month && h.When.Year == year).ToList();
             return new {
-                id, Bytes = counted.Sum(i => of(i).Sum(h => (long)h.Bytes)), Hits = counted.Sum(i => of(i).Count),
+                id, Bytes = found.Sum(h => (long)h.Bytes), Hits = found.Count,
                 Images = heavy ? counted.Select(i => Stats(i.Id, new List<Image> { i }, q, false)).ToList() : null
             };
         }
