@@ -215,7 +215,7 @@ public class ImagingTests
     }
 
     [Fact]
-    public unsafe void PinnedBufferKeepsItsOwnCopyUntilDispose()
+    public unsafe void PinnedBufferKeepsItsOwnCopyUntilDisposeAndFreesItOnce()
     {
         byte[] bytes = { 1, 2, 3 };
         var buffer = new PinnedBuffer(bytes);
@@ -223,6 +223,8 @@ public class ImagingTests
         var context = (NativeContext*)ReadField(buffer, "dn");
         Assert.Equal(3, context->Length);
         Assert.Equal(new byte[] { 1, 2, 3 }, new[] { context->Data[0], context->Data[1], context->Data[2] });
+        buffer.Dispose();
+        Assert.Equal(IntPtr.Zero, ReadField(buffer, "dn"));
         buffer.Dispose();
     }
 

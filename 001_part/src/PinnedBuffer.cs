@@ -65,8 +65,8 @@ public class PinnedBuffer : IDisposable
                 ProcessingGeneralModule.Release((void*)ptr2);
             }
         }
-        // dn is null when either allocation returned null. DestroyNative and Dispose2 both check
-        // for this.
+        // dn is null when either allocation returned null, and after Dispose. DestroyNative and
+        // Dispose2 both check for this.
         dn = ptr4;
         // The pin and the record are released only after ProcessingGeneralModule.ConstructContext(ptr2, ptr3) has returned.
         handle.Free();
@@ -92,6 +92,7 @@ public class PinnedBuffer : IDisposable
             {
                 ProcessingGeneralModule.DestructContext(ptr);
                 ProcessingGeneralModule.Release((void*)ptr);
+                dn = null;
             }
         }
     }
