@@ -32,8 +32,8 @@ namespace CalvoLio.libCalvoLio
             _sessionID = "";
         }
         /// <summary>
-        /// Anonymous session: only the session ID and account type are set, so the user fields keep
-        /// their earlier or default values.
+        /// Anonymous session: the session ID and account type are set, and the user fields of an
+        /// earlier login go back to their default values.
         /// </summary>
         public bool login()
         {
@@ -43,6 +43,7 @@ namespace CalvoLio.libCalvoLio
             ResultLoginAnonymously resultObj = _api.LoginAnonymously();
             _sessionID = resultObj.Login.Session.id;
             _accountType = AccountType.Anonymous;
+            _userID = 0; _nickName = null; _displayname = null; _passwordHash = null; _fileSizeLimit = 0;
             return true;
         }
         public bool login(string emailAddress, string password)
