@@ -35,8 +35,8 @@ public partial class BitmapConverter
 	public static unsafe Bitmap Crop(Bitmap Source, Rectangle Bounds)
 	{
 		Bitmap CropImage = default(Bitmap);
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 				
@@ -70,7 +70,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return CropImage;
 	}
@@ -87,8 +87,8 @@ public partial class BitmapConverter
 	public static unsafe Bitmap ScaleRegion(Bitmap Source, Rectangle SourceRect, Rectangle DestRect, Size DestSize)
 	{
 		Bitmap ResampleImage = default(Bitmap);
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 				
@@ -142,7 +142,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return ResampleImage;
 	}
@@ -150,14 +150,13 @@ public partial class BitmapConverter
 	public static unsafe Bitmap EdgeDetect(Bitmap Source)
 	{
 		Bitmap EdgeImage = default(Bitmap);
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 			
 				int Width = Source.Width;
 				int Height = Source.Height;
-				PixelFormat pixelFormat = Source.PixelFormat;
 
 				// A one-pixel padded copy means neighbours exist for edge pixels, and locking from
 				// (1,1) aligns Scan0 with the original top-left pixel.
@@ -187,7 +186,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return EdgeImage;
 	}
@@ -195,8 +194,8 @@ public partial class BitmapConverter
 	public static unsafe Bitmap AddBorder(Bitmap Source, BorderWidth Border)
 	{
 		Bitmap BorderImage = default(Bitmap);
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 			
@@ -204,7 +203,6 @@ public partial class BitmapConverter
 				BitmapData data2 = default(BitmapData);
 				int Width = Source.Width;
 				int Height = Source.Height;
-				PixelFormat pixelFormat = Source.PixelFormat;
 				
 				Bitmap source = CloneWithBorder(Source, (int)Border);
 				BorderImage = new Bitmap(Width, Height, pixelFormat);
@@ -229,7 +227,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-			throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+			throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return BorderImage;
 	}
@@ -237,12 +235,11 @@ public partial class BitmapConverter
 	public static unsafe double[] ToDoubleArray(Bitmap Source)
 	{
 		double[] values = null;
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 
-				PixelFormat pixelFormat = Source.PixelFormat;
 				int Width = Source.Width;
 				int Height = Source.Height;
 				Rectangle bounds = Rectangle.FromLTRB(0, 0, Width, Height);
@@ -257,7 +254,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return values;
 	}
@@ -265,12 +262,11 @@ public partial class BitmapConverter
 	public static unsafe double[] ToDoubleArrayAlternate(Bitmap Source)
 	{
 		double[] values = null;
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 
-				PixelFormat pixelFormat = Source.PixelFormat;
 				int Width = Source.Width;
 				int Height = Source.Height;
 				Rectangle bounds = Rectangle.FromLTRB(0, 0, Width, Height);
@@ -285,7 +281,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return values;
 	}
@@ -293,12 +289,11 @@ public partial class BitmapConverter
 	public static unsafe byte[] ToByteArray(Bitmap Source)
 	{
 		byte[] values = null;
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 
-				PixelFormat pixelFormat = Source.PixelFormat;
 				int Width = Source.Width;
 				int Height = Source.Height;
 				Rectangle bounds = Rectangle.FromLTRB(0, 0, Width, Height);
@@ -313,7 +308,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return values;
 	}
@@ -321,12 +316,11 @@ public partial class BitmapConverter
 	public static unsafe byte[] ToByteArrayAlternate(Bitmap Source)
 	{
 		byte[] values = null;
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 
-				PixelFormat pixelFormat = Source.PixelFormat;
 				int Width = Source.Width;
 				int Height = Source.Height;
 				Rectangle bounds = Rectangle.FromLTRB(0, 0, Width, Height);
@@ -341,7 +335,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return values;
 	}
@@ -349,12 +343,11 @@ public partial class BitmapConverter
 	public static unsafe BytePair ToMatrix(Bitmap Source)
 	{
 		BytePair values = null;
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 
-				PixelFormat pixelFormat = Source.PixelFormat;
 				int Width = Source.Width;
 				int Height = Source.Height;
 				Rectangle bounds = Rectangle.FromLTRB(0, 0, Width, Height);
@@ -369,7 +362,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return values;
 	}
@@ -377,12 +370,11 @@ public partial class BitmapConverter
 	public static unsafe Bitmap ShiftByOne(Bitmap Source)
 	{
 		Bitmap ShiftedImage = default(Bitmap);
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 
-				PixelFormat pixelFormat = Source.PixelFormat;
 				int Width = Source.Width;
 				int Height = Source.Height;
 
@@ -410,7 +402,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return ShiftedImage;
 	}
@@ -418,8 +410,8 @@ public partial class BitmapConverter
 	public static unsafe Bitmap ToRgb24(Bitmap Source)
 	{
 		Bitmap RgbImage = default(Bitmap);
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format32bppRgb:
 			case PixelFormat.Format32bppPArgb:
 			case PixelFormat.Format32bppArgb:
@@ -442,7 +434,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return RgbImage;
 	}
@@ -478,12 +470,11 @@ public partial class BitmapConverter
 		}
 
 		Bitmap RotatedImage = default(Bitmap);
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 
-				PixelFormat pixelFormat = Source.PixelFormat;
 				Size SourceSize = Source.Size;
 				Rectangle SourceRect = Rectangle.FromLTRB(0, 0, SourceSize.Width, SourceSize.Height);
 				int Width = SourceSize.Width;
@@ -525,7 +516,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-				throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+				throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return RotatedImage;
 	}
@@ -533,8 +524,8 @@ public partial class BitmapConverter
 	public static unsafe Bitmap AddBorderAsymmetric(Bitmap Source, int Left, int Top, int Right, int Bottom)
 	{
 		Bitmap PadImage = default(Bitmap);
-		PixelFormat BitsExtension = Source.PixelFormat;
-		switch (BitsExtension) {
+		PixelFormat pixelFormat = Source.PixelFormat;
+		switch (pixelFormat) {
 			case PixelFormat.Format8bppIndexed:
 			case PixelFormat.Format24bppRgb:
 				
@@ -553,17 +544,16 @@ public partial class BitmapConverter
 				
 				Rectangle Rectangle1 = Rectangle.FromLTRB(0, 0, Width, Height);
 				Rectangle Rectangle2 = Rectangle.FromLTRB(0, 0, widthWithBorder, heightWithBorder);
-				var format = Source.PixelFormat;
-				PadImage = new Bitmap(widthWithBorder, heightWithBorder, format);
-				BitmapData data1 = Source.LockBits(Rectangle1, ImageLockMode.ReadOnly, format);
-				BitmapData data2 = PadImage.LockBits(Rectangle2, ImageLockMode.WriteOnly, format);
+				PadImage = new Bitmap(widthWithBorder, heightWithBorder, pixelFormat);
+				BitmapData data1 = Source.LockBits(Rectangle1, ImageLockMode.ReadOnly, pixelFormat);
+				BitmapData data2 = PadImage.LockBits(Rectangle2, ImageLockMode.WriteOnly, pixelFormat);
 
 				try {
 					Size2 = Rectangle2.Size;
 					Size3 = Rectangle1.Size;
 					IntPtr intSrcPtr1 = data1.Scan0;
 					IntPtr intSrcPtr2 = data2.Scan0;
-					NativeBridge.Pad((byte*)intSrcPtr1.ToPointer(), data1.Stride, Size3, (byte*)intSrcPtr2.ToPointer(), data2.Stride, Size2, Top, Left, format);
+					NativeBridge.Pad((byte*)intSrcPtr1.ToPointer(), data1.Stride, Size3, (byte*)intSrcPtr2.ToPointer(), data2.Stride, Size2, Top, Left, pixelFormat);
 				}
 				finally {
 					Source.UnlockBits(data1);
@@ -571,7 +561,7 @@ public partial class BitmapConverter
 				}
 				break;
 			default:
-			throw new ArgumentException("Invalid PixelFormat: " + BitsExtension);
+			throw new ArgumentException("Invalid PixelFormat: " + pixelFormat);
 		}
 		return PadImage;
 	}
