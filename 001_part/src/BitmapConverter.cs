@@ -59,11 +59,9 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(Bounds.Width, Bounds.Height);
-					IntPtr ptr1 = data2.Scan0;
-					IntPtr ptr2 = data1.Scan0;
 					// Each side passes its own stride, because source and crop rows differ in
 					// length and padding.
-					NativeBridge.Copy((byte*)ptr2.ToPointer(), data1.Stride, (byte*)ptr1.ToPointer(), data2.Stride, size, Source.PixelFormat);
+					NativeBridge.Copy((byte*)data1.Scan0.ToPointer(), data1.Stride, (byte*)data2.Scan0.ToPointer(), data2.Stride, size, Source.PixelFormat);
 				} finally {
 					CropImage.UnlockBits(data2);
 					Source.UnlockBits(data1);
@@ -133,9 +131,7 @@ public partial class BitmapConverter
 					// Passes the full source size, not SourceRect's size; SourceRect is passed
 					// separately to say which part to read.
 					Size size = new Size(Source.Width, Source.Height);
-					IntPtr srcPtr = data1.Scan0;
-					IntPtr dstPtr = data2.Scan0;
-					NativeBridge.Resample((byte*)srcPtr.ToPointer(), size, data1.Stride, SourceRect, (byte*)dstPtr.ToPointer(), DestSize, data2.Stride, WidthRatio, HeightRatio, (int)interpolationMode, Source.PixelFormat);
+					NativeBridge.Resample((byte*)data1.Scan0.ToPointer(), size, data1.Stride, SourceRect, (byte*)data2.Scan0.ToPointer(), DestSize, data2.Stride, WidthRatio, HeightRatio, (int)interpolationMode, Source.PixelFormat);
 				} finally {
 					ResampleImage.UnlockBits(data2);
 					Source.UnlockBits(data1);
@@ -173,10 +169,7 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(Width, Height);
-					IntPtr intSrcPtr1 = data3.Scan0;
-					IntPtr intSrcPtr2 = data4.Scan0;
-					IntPtr intSrcPtr3 = data5.Scan0;
-					NativeBridge.DetectEdges((byte*)intSrcPtr1.ToPointer(), data3.Stride, (byte*)intSrcPtr2.ToPointer(), data4.Stride, (byte*)intSrcPtr3.ToPointer(), data5.Stride, size, pixelFormat);
+					NativeBridge.DetectEdges((byte*)data3.Scan0.ToPointer(), data3.Stride, (byte*)data4.Scan0.ToPointer(), data4.Stride, (byte*)data5.Scan0.ToPointer(), data5.Stride, size, pixelFormat);
 				} finally {
 					source.UnlockBits(data3);
 					work.UnlockBits(data4);
@@ -216,9 +209,7 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(Width, Height);
-					IntPtr intSrcPtr1 = data1.Scan0;
-					IntPtr intSrcPtr2 = data2.Scan0;
-					NativeBridge.ApplyBorder((byte*)intSrcPtr1.ToPointer(), data1.Stride, (byte*)intSrcPtr2.ToPointer(), data2.Stride, size, (int)Border, pixelFormat);
+					NativeBridge.ApplyBorder((byte*)data1.Scan0.ToPointer(), data1.Stride, (byte*)data2.Scan0.ToPointer(), data2.Stride, size, (int)Border, pixelFormat);
 				}
 				finally {
 					source.UnlockBits(data1);
@@ -247,8 +238,7 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(Width, Height);
-					IntPtr intSrcPtr1 = data1.Scan0;
-					values = NativeBridge.ToDoubles((byte*)intSrcPtr1.ToPointer(), data1.Stride, size, pixelFormat);
+					values = NativeBridge.ToDoubles((byte*)data1.Scan0.ToPointer(), data1.Stride, size, pixelFormat);
 				} finally {
 					Source.UnlockBits(data1);
 				}
@@ -274,8 +264,7 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(Width, Height);
-					IntPtr intSrcPtr1 = data1.Scan0;
-					values = NativeBridge.ToDoublesAlternate((byte*)intSrcPtr1.ToPointer(), data1.Stride, size, pixelFormat);
+					values = NativeBridge.ToDoublesAlternate((byte*)data1.Scan0.ToPointer(), data1.Stride, size, pixelFormat);
 				} finally {
 					Source.UnlockBits(data1);
 				}
@@ -301,8 +290,7 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(Width, Height);
-					IntPtr intSrcPtr1 = data1.Scan0;
-					values = NativeBridge.ToBytes((byte*)intSrcPtr1.ToPointer(), data1.Stride, size, pixelFormat);
+					values = NativeBridge.ToBytes((byte*)data1.Scan0.ToPointer(), data1.Stride, size, pixelFormat);
 				} finally {
 					Source.UnlockBits(data1);
 				}
@@ -328,8 +316,7 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(Width, Height);
-					IntPtr intSrcPtr1 = data1.Scan0;
-					values = NativeBridge.ToBytesAlternate((byte*)intSrcPtr1.ToPointer(), data1.Stride, size, pixelFormat);
+					values = NativeBridge.ToBytesAlternate((byte*)data1.Scan0.ToPointer(), data1.Stride, size, pixelFormat);
 				} finally {
 					Source.UnlockBits(data1);
 				}
@@ -355,8 +342,7 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(Width, Height);
-					IntPtr intSrcPtr1 = data1.Scan0;
-					values = NativeBridge.ToBytePair((byte*)intSrcPtr1.ToPointer(), data1.Stride, size, pixelFormat);
+					values = NativeBridge.ToBytePair((byte*)data1.Scan0.ToPointer(), data1.Stride, size, pixelFormat);
 				} finally {
 					Source.UnlockBits(data1);
 				}
@@ -386,14 +372,11 @@ public partial class BitmapConverter
 				// copy, and both locks are released in the finally block.
 				BitmapData data2 = Source.LockBits(rectangle1, ImageLockMode.ReadOnly, pixelFormat);
 				ShiftedImage = new Bitmap(Width, Height, pixelFormat);
-				Rectangle rectangle3 = new Rectangle(0, 0, Width, Height);
-				BitmapData data3 = ShiftedImage.LockBits(rectangle3, ImageLockMode.WriteOnly, pixelFormat);
+				BitmapData data3 = ShiftedImage.LockBits(rectangle1, ImageLockMode.WriteOnly, pixelFormat);
 
 				try {
 					Size size = new Size(rectangle1.Width, rectangle1.Height);
-					IntPtr intSrcPtr1 = data1.Scan0;
-					IntPtr intSrcPtr2 = data3.Scan0;
-					NativeBridge.Shift((byte*)intSrcPtr1.ToPointer(), data1.Stride, (byte*)intSrcPtr2.ToPointer(), data3.Stride, size, pixelFormat);
+					NativeBridge.Shift((byte*)data1.Scan0.ToPointer(), data1.Stride, (byte*)data3.Scan0.ToPointer(), data3.Stride, size, pixelFormat);
 				} finally {
 					ShiftedImage.UnlockBits(data3);
 					Source.UnlockBits(data2);
@@ -425,9 +408,7 @@ public partial class BitmapConverter
 
 				try {
 					Size size = new Size(bounds.Width, bounds.Height);
-					IntPtr intSrcPtr1 = data1.Scan0;
-					IntPtr intSrcPtr2 = data2.Scan0;
-					NativeBridge.ConvertToRgb24((byte*)intSrcPtr1.ToPointer(), data1.Stride, (byte*)intSrcPtr2.ToPointer(), data2.Stride, size);
+					NativeBridge.ConvertToRgb24((byte*)data1.Scan0.ToPointer(), data1.Stride, (byte*)data2.Scan0.ToPointer(), data2.Stride, size);
 				} finally {
 					RgbImage.UnlockBits(data2);
 					Source.UnlockBits(data1);
@@ -503,13 +484,10 @@ public partial class BitmapConverter
 				Rectangle DestRect = Rectangle.FromLTRB(0, 0, Width, Height);
 				BitmapData data1 = Source.LockBits(SourceRect, ImageLockMode.ReadOnly, pixelFormat);
 				RotatedImage = new Bitmap(Width, Height, pixelFormat);
-				Rectangle rectangle2 = Rectangle.FromLTRB(0, 0, Width, Height);
-				BitmapData data2 = RotatedImage.LockBits(rectangle2, ImageLockMode.WriteOnly, pixelFormat);
+				BitmapData data2 = RotatedImage.LockBits(DestRect, ImageLockMode.WriteOnly, pixelFormat);
 
 				try {
-					IntPtr intSrcPtr1 = data1.Scan0;
-					IntPtr intSrcPtr2 = data2.Scan0;
-					NativeBridge.Rotate((byte*)intSrcPtr1.ToPointer(), SourceSize, data1.Stride, SourceRect, (byte*)intSrcPtr2.ToPointer(), data2.Stride, DestRect, (double)(int)Angle, OffsetX, OffsetY, 1, pixelFormat);
+					NativeBridge.Rotate((byte*)data1.Scan0.ToPointer(), SourceSize, data1.Stride, SourceRect, (byte*)data2.Scan0.ToPointer(), data2.Stride, DestRect, (double)(int)Angle, OffsetX, OffsetY, 1, pixelFormat);
 				} finally {
 					Source.UnlockBits(data1);
 					RotatedImage.UnlockBits(data2);
@@ -535,8 +513,6 @@ public partial class BitmapConverter
 					throw new ArgumentException("Border width cannot be negative.");
 				}
 
-				Size Size3 = default;
-				Size Size2 = default;
 				int Width = Source.Width;
 				int Height = Source.Height;
 				int widthWithBorder = Width + Left + Right;
@@ -549,11 +525,7 @@ public partial class BitmapConverter
 				BitmapData data2 = PadImage.LockBits(Rectangle2, ImageLockMode.WriteOnly, pixelFormat);
 
 				try {
-					Size2 = Rectangle2.Size;
-					Size3 = Rectangle1.Size;
-					IntPtr intSrcPtr1 = data1.Scan0;
-					IntPtr intSrcPtr2 = data2.Scan0;
-					NativeBridge.Pad((byte*)intSrcPtr1.ToPointer(), data1.Stride, Size3, (byte*)intSrcPtr2.ToPointer(), data2.Stride, Size2, Top, Left, pixelFormat);
+					NativeBridge.Pad((byte*)data1.Scan0.ToPointer(), data1.Stride, Rectangle1.Size, (byte*)data2.Scan0.ToPointer(), data2.Stride, Rectangle2.Size, Top, Left, pixelFormat);
 				}
 				finally {
 					Source.UnlockBits(data1);
@@ -670,18 +642,12 @@ public partial class BitmapConverter
 			int* avPtr;
 			byte* pxPtr;
 			
-			IntPtr dataIn_ptr = dataIn_gch.AddrOfPinnedObject();
-			float* iPtr = (float*)dataIn_ptr.ToPointer();
-			IntPtr PixMask_ptr = PixMask_gch.AddrOfPinnedObject();
-			pxPtr = (byte*)PixMask_ptr.ToPointer();
-			IntPtr AdjLocs_ptr = AdjLocs_gch.AddrOfPinnedObject();
-			avPtr = (int*)AdjLocs_ptr.ToPointer();
-			IntPtr X_ptr = X_gch.AddrOfPinnedObject();
-			xPtr = (float*)X_ptr.ToPointer();
-			IntPtr Y_ptr = Y_gch.AddrOfPinnedObject();
-			yPtr = (float*)Y_ptr.ToPointer();
-			IntPtr Z_ptr = Z_gch.AddrOfPinnedObject();
-			zPtr = (float*)Z_ptr.ToPointer();
+			float* iPtr = (float*)dataIn_gch.AddrOfPinnedObject().ToPointer();
+			pxPtr = (byte*)PixMask_gch.AddrOfPinnedObject().ToPointer();
+			avPtr = (int*)AdjLocs_gch.AddrOfPinnedObject().ToPointer();
+			xPtr = (float*)X_gch.AddrOfPinnedObject().ToPointer();
+			yPtr = (float*)Y_gch.AddrOfPinnedObject().ToPointer();
+			zPtr = (float*)Z_gch.AddrOfPinnedObject().ToPointer();
 			ProcessingGeneralModule.BilateralFilter(sigmaS, sigmaR, width, height, iPtr, inWidth, pxPtr, avPtr, nAdjLocs, xPtr, yPtr, zPtr);
 		}
 		
@@ -720,18 +686,12 @@ public partial class BitmapConverter
 			int* avPtr;
 			byte* pxPtr;
 			
-			IntPtr dataIn_ptr = dataIn_gch.AddrOfPinnedObject();
-			float* iPtr = (float*)dataIn_ptr.ToPointer();
-			IntPtr PixMask_ptr = PixMask_gch.AddrOfPinnedObject();
-			pxPtr = (byte*)PixMask_ptr.ToPointer();
-			IntPtr AdjLocs_ptr = AdjLocs_gch.AddrOfPinnedObject();
-			avPtr = (int*)AdjLocs_ptr.ToPointer();
-			IntPtr X_ptr = X_gch.AddrOfPinnedObject();
-			xPtr = (float*)X_ptr.ToPointer();
-			IntPtr Y_ptr = Y_gch.AddrOfPinnedObject();
-			yPtr = (float*)Y_ptr.ToPointer();
-			IntPtr Z_ptr = Z_gch.AddrOfPinnedObject();
-			zPtr = (float*)Z_ptr.ToPointer();
+			float* iPtr = (float*)dataIn_gch.AddrOfPinnedObject().ToPointer();
+			pxPtr = (byte*)PixMask_gch.AddrOfPinnedObject().ToPointer();
+			avPtr = (int*)AdjLocs_gch.AddrOfPinnedObject().ToPointer();
+			xPtr = (float*)X_gch.AddrOfPinnedObject().ToPointer();
+			yPtr = (float*)Y_gch.AddrOfPinnedObject().ToPointer();
+			zPtr = (float*)Z_gch.AddrOfPinnedObject().ToPointer();
 			ProcessingGeneralModule.BilateralFilter(downsampling, sigmaS, sigmaR, width, height, iPtr, inWidth, pxPtr, avPtr, nAdjLocs, xPtr, yPtr, zPtr);
 		}
 
@@ -749,28 +709,25 @@ public partial class BitmapConverter
 	/// </summary>
 	private static unsafe Bitmap CloneWithBorder(Bitmap Source, int Border)
 	{
-		Bitmap @this = Source;
-		int Width = @this.Width;
-		int Height = @this.Height;
+		int Width = Source.Width;
+		int Height = Source.Height;
 
 		int widthWithBorder = Border * 2 + Width;
 		int heightWithBorder = Border * 2 + Height;
-		PixelFormat PixelFormat = @this.PixelFormat;
-		Bitmap CloneImage = new Bitmap(widthWithBorder, heightWithBorder, PixelFormat);
+		PixelFormat pixelFormat = Source.PixelFormat;
+		Bitmap CloneImage = new Bitmap(widthWithBorder, heightWithBorder, pixelFormat);
 
 		Rectangle SourceRect = Rectangle.FromLTRB(0, 0, Width, Height);
 		Rectangle bounds = Rectangle.FromLTRB(0, 0, widthWithBorder, heightWithBorder);
-		BitmapData data1 = @this.LockBits(SourceRect, ImageLockMode.ReadOnly, PixelFormat);
-		BitmapData data2 = CloneImage.LockBits(bounds, ImageLockMode.WriteOnly, PixelFormat);
+		BitmapData data1 = Source.LockBits(SourceRect, ImageLockMode.ReadOnly, pixelFormat);
+		BitmapData data2 = CloneImage.LockBits(bounds, ImageLockMode.WriteOnly, pixelFormat);
 
 		try {
 			Size size = new Size(widthWithBorder, heightWithBorder);
 			Size SourceSize = new Size(Width, Height);
-			IntPtr intSrcPtr1 = data1.Scan0;
-			IntPtr intSrcPtr2 = data2.Scan0;
-			NativeBridge.Pad((byte*)intSrcPtr1.ToPointer(), data1.Stride, SourceSize, (byte*)intSrcPtr2.ToPointer(), data2.Stride, size, Border, Border, PixelFormat);
+			NativeBridge.Pad((byte*)data1.Scan0.ToPointer(), data1.Stride, SourceSize, (byte*)data2.Scan0.ToPointer(), data2.Stride, size, Border, Border, pixelFormat);
 		} finally {
-			@this.UnlockBits(data1);
+			Source.UnlockBits(data1);
 			CloneImage.UnlockBits(data2);
 		}
 
@@ -783,48 +740,42 @@ public partial class BitmapConverter
 	/// </summary>
 	private static unsafe Bitmap IndexedToRgb24(Bitmap Source)
 	{
-		BitmapData data1;
-		BitmapData data2;
-		int lattice_width;
+		BitmapData rgbData;
+		BitmapData sourceData;
+		int Width;
 		int Height;
-		int index;
+		int x;
 		int y;
-		byte* ptr1;
-		byte* ptr2;
+		byte* src;
+		byte* dst;
 		var PaletteEntries = Source.Palette.Entries;
-		lattice_width = Source.Width;
+		Width = Source.Width;
 		Height = Source.Height;
-		var rect = Rectangle.FromLTRB(0, 0, lattice_width, Height);
-		var CloneImage = new Bitmap(lattice_width, Height, PixelFormat.Format24bppRgb);
-		data2 = Source.LockBits(rect, ImageLockMode.ReadOnly, Source.PixelFormat);
-		data1 = CloneImage.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+		var rect = Rectangle.FromLTRB(0, 0, Width, Height);
+		var CloneImage = new Bitmap(Width, Height, PixelFormat.Format24bppRgb);
+		sourceData = Source.LockBits(rect, ImageLockMode.ReadOnly, Source.PixelFormat);
+		rgbData = CloneImage.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
 		var format = Source.PixelFormat;
 		
 		if (format == PixelFormat.Format8bppIndexed) {
-			int loopTo = Height - 1;
-			
-			for (y = 0; y <= loopTo; y++) {
-				IntPtr intSrcPtr1 = data2.Scan0;
-				int srcOffset = data2.Stride * y;
-				ptr1 = (byte*)(intSrcPtr1.ToInt64() + srcOffset);
-				IntPtr intSrcPtr2 = data1.Scan0;
-				int dstOffset = data1.Stride * y;
-				ptr2 = (byte*)(intSrcPtr2.ToInt64() + dstOffset);
-				int loopTo1 = lattice_width - 1;
+			for (y = 0; y < Height; y++) {
+				int srcOffset = sourceData.Stride * y;
+				src = (byte*)(sourceData.Scan0.ToInt64() + srcOffset);
+				int dstOffset = rgbData.Stride * y;
+				dst = (byte*)(rgbData.Scan0.ToInt64() + dstOffset);
 				
-				for (index = 0; index <= loopTo1; index++) {
-					var c = PaletteEntries[(int)ptr1[index]];
+				for (x = 0; x < Width; x++) {
+					var c = PaletteEntries[src[x]];
 					// Format24bppRgb keeps each pixel in memory as B, G, R, so red goes in the
 					// third byte.
-					ptr2[2] = c.R;
-					ptr2[1] = c.G;
-					ptr2[0] = c.B;
-					ptr2 += 3;
+					dst[2] = c.R;
+					dst[1] = c.G;
+					dst[0] = c.B;
+					dst += 3;
 				}
 			}
 		} else {
 			int BitsPerPixel;
-			int loopTo2 = Height - 1;
 
 			// Only 1bpp and 4bpp reach this branch from ToRgb24Any, so any format that is not 1bpp
 			// is treated as 4bpp.
@@ -836,34 +787,30 @@ public partial class BitmapConverter
 
 			int PixelsPerByte = 8 / BitsPerPixel;
 
-			int loop_counter;
 			// Keeps the low BitsPerPixel bits: 0x1 for 1bpp and 0xF for 4bpp.
 			int Mask = (1 << BitsPerPixel) - 1;
 			
-			for (y = 0; y <= loopTo2; y++) {
-				IntPtr intSrcPtr1 = data2.Scan0;
-				int srcOffset = data2.Stride * y;
-				ptr2 = (byte*)(intSrcPtr1.ToInt64() + srcOffset);
-				IntPtr intSrcPtr2 = data1.Scan0;
-				int dstOffset = data1.Stride * y;
-				ptr1 = (byte*)(intSrcPtr2.ToInt64() + dstOffset);
-				int loopTo3 = lattice_width - 1;
+			for (y = 0; y < Height; y++) {
+				int srcOffset = sourceData.Stride * y;
+				src = (byte*)(sourceData.Scan0.ToInt64() + srcOffset);
+				int dstOffset = rgbData.Stride * y;
+				dst = (byte*)(rgbData.Scan0.ToInt64() + dstOffset);
 				
-				for (loop_counter = 0; loop_counter <= loopTo3; loop_counter++) {
+				for (x = 0; x < Width; x++) {
 					// Earlier pixels sit in the higher bits of each byte. With 4bpp, pixel 0
 					// shifts by 4 and pixel 1 by 0; with 1bpp, pixel 0 shifts by 7.
-					int shift = (PixelsPerByte - 1 - loop_counter % PixelsPerByte) * BitsPerPixel;
-					var c = PaletteEntries[ptr2[loop_counter / PixelsPerByte] >> shift & Mask];
-					ptr1[2] = c.R;
-					ptr1[1] = c.G;
-					ptr1[0] = c.B;
-					ptr1 += 3;
+					int shift = (PixelsPerByte - 1 - x % PixelsPerByte) * BitsPerPixel;
+					var c = PaletteEntries[src[x / PixelsPerByte] >> shift & Mask];
+					dst[2] = c.R;
+					dst[1] = c.G;
+					dst[0] = c.B;
+					dst += 3;
 				}
 			}
 		}
 		
-		Source.UnlockBits(data2);
-		CloneImage.UnlockBits(data1);
+		Source.UnlockBits(sourceData);
+		CloneImage.UnlockBits(rgbData);
 		return CloneImage;
 	}
 
@@ -874,19 +821,19 @@ public partial class BitmapConverter
 	{
 		var rect = new Rectangle(0, 0, Source.Width, Source.Height);
 		var CloneImage = new Bitmap(Source.Width, Source.Height, PixelFormat.Format24bppRgb);
-		BitmapData data2 = Source.LockBits(rect, ImageLockMode.ReadOnly, Source.PixelFormat);
-		BitmapData data1 = CloneImage.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
+		BitmapData sourceData = Source.LockBits(rect, ImageLockMode.ReadOnly, Source.PixelFormat);
+		BitmapData rgbData = CloneImage.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
 
 		for (int y = 0; y < Source.Height; y++) {
-			ushort* ptr1 = (ushort*)((byte*)data2.Scan0.ToPointer() + data2.Stride * y);
-			byte* ptr2 = (byte*)data1.Scan0.ToPointer() + data1.Stride * y;
+			ushort* src = (ushort*)((byte*)sourceData.Scan0.ToPointer() + sourceData.Stride * y);
+			byte* dst = (byte*)rgbData.Scan0.ToPointer() + rgbData.Stride * y;
 			for (int x = 0; x < Source.Width; x++) {
-				ptr2[3 * x] = ptr2[3 * x + 1] = ptr2[3 * x + 2] = (byte)(ptr1[x] >> 8);
+				dst[3 * x] = dst[3 * x + 1] = dst[3 * x + 2] = (byte)(src[x] >> 8);
 			}
 		}
 
-		Source.UnlockBits(data2);
-		CloneImage.UnlockBits(data1);
+		Source.UnlockBits(sourceData);
+		CloneImage.UnlockBits(rgbData);
 		return CloneImage;
 	}
 
