@@ -92,10 +92,10 @@ public partial class BitmapConverter
 				
 				BitmapData data1 = default(BitmapData);
 				BitmapData data2 = default(BitmapData);
-				var shouldBeasource = new Rectangle(0, 0, Source.Width, Source.Height);
+				var sourceBounds = new Rectangle(0, 0, Source.Width, Source.Height);
 				var destBounds = new Rectangle(0, 0, DestSize.Width, DestSize.Height);
 
-				if (!shouldBeasource.Contains(SourceRect)) {
+				if (!sourceBounds.Contains(SourceRect)) {
 					throw new ArgumentException("Source rect must be contained within source image.");
 				}
 				else if (SourceRect.Width == 0 || SourceRect.Height == 0) {
@@ -108,15 +108,15 @@ public partial class BitmapConverter
 					throw new ArgumentException("Destination rect cannot have zero size in either dimension.");
 				}
 
-				data1 = Source.LockBits(shouldBeasource, ImageLockMode.ReadOnly, Source.PixelFormat);
+				data1 = Source.LockBits(sourceBounds, ImageLockMode.ReadOnly, Source.PixelFormat);
 				ResampleImage = new Bitmap(DestSize.Width, DestSize.Height, Source.PixelFormat);
 				// Only DestRect is locked and written. Pixels of the DestSize bitmap outside
 				// DestRect keep the values of a newly created bitmap.
 				data2 = ResampleImage.LockBits(DestRect, ImageLockMode.WriteOnly, ResampleImage.PixelFormat);
 
 				// Per-axis scale factors: a 200-pixel source span drawn into 50 pixels gives 0.25.
-				double WidthRatio = (double)DestRect.Width / (double)SourceRect.Width;
-				double HeightRatio = (double)DestRect.Height / (double)SourceRect.Height;
+				double WidthRatio = (double)DestRect.Width / SourceRect.Width;
+				double HeightRatio = (double)DestRect.Height / SourceRect.Height;
 
 				NativeBridge.BitFlags interpolationMode;
 				// If either axis shrinks below half size, the Eight mode is passed in place of
@@ -487,7 +487,7 @@ public partial class BitmapConverter
 				BitmapData data2 = RotatedImage.LockBits(DestRect, ImageLockMode.WriteOnly, pixelFormat);
 
 				try {
-					NativeBridge.Rotate((byte*)data1.Scan0.ToPointer(), SourceSize, data1.Stride, SourceRect, (byte*)data2.Scan0.ToPointer(), data2.Stride, DestRect, (double)(int)Angle, OffsetX, OffsetY, 1, pixelFormat);
+					NativeBridge.Rotate((byte*)data1.Scan0.ToPointer(), SourceSize, data1.Stride, SourceRect, (byte*)data2.Scan0.ToPointer(), data2.Stride, DestRect, (int)Angle, OffsetX, OffsetY, 1, pixelFormat);
 				} finally {
 					Source.UnlockBits(data1);
 					RotatedImage.UnlockBits(data2);
@@ -579,7 +579,7 @@ public partial class BitmapConverter
 					ptr = (byte*)(bmp_data.Scan0.ToInt64() + lattice_top * 8 * lattice_in_width);
 					
 					for (lattice_left = 0; lattice_left < lattice_width; lattice_left++) {
-						NativeBridge.Transform(ptr, lattice_in_width, (short*)ptrL);
+						NativeBridge.Transform(ptr, lattice_in_width, ptrL);
 						var temp = new short[8, 8];
 						index = 0;
 						

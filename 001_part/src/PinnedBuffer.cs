@@ -41,7 +41,7 @@ public class PinnedBuffer : IDisposable
             // This runs only when the try block threw before success was set.
             if (!success)
             {
-                ProcessingGeneralModule.Release((void*)ptr);
+                ProcessingGeneralModule.Release(ptr);
             }
         }
         ptr2 = (NativeContext*)ProcessingGeneralModule.Allocate(32u);
@@ -62,7 +62,7 @@ public class PinnedBuffer : IDisposable
         {
             if (!success2)
             {
-                ProcessingGeneralModule.Release((void*)ptr2);
+                ProcessingGeneralModule.Release(ptr2);
             }
         }
         // dn is null when either allocation returned null, and after Dispose. DestroyNative and
@@ -70,7 +70,7 @@ public class PinnedBuffer : IDisposable
         dn = ptr4;
         // The pin and the record are released only after ProcessingGeneralModule.ConstructContext(ptr2, ptr3) has returned.
         handle.Free();
-        ProcessingGeneralModule.Release((void*)ptr3);
+        ProcessingGeneralModule.Release(ptr3);
     }
 
     private unsafe void DestroyNative()
@@ -79,7 +79,7 @@ public class PinnedBuffer : IDisposable
         if (ptr != null)
         {
             ProcessingGeneralModule.DestructContext(ptr);
-            ProcessingGeneralModule.Release((void*)ptr);
+            ProcessingGeneralModule.Release(ptr);
         }
     }
 
@@ -91,7 +91,7 @@ public class PinnedBuffer : IDisposable
             if (ptr != null)
             {
                 ProcessingGeneralModule.DestructContext(ptr);
-                ProcessingGeneralModule.Release((void*)ptr);
+                ProcessingGeneralModule.Release(ptr);
                 dn = null;
             }
         }
