@@ -487,7 +487,7 @@ public partial class BitmapConverter
 				BitmapData data2 = RotatedImage.LockBits(DestRect, ImageLockMode.WriteOnly, pixelFormat);
 
 				try {
-					NativeBridge.Rotate((byte*)data1.Scan0.ToPointer(), SourceSize, data1.Stride, SourceRect, (byte*)data2.Scan0.ToPointer(), data2.Stride, DestRect, (int)Angle, OffsetX, OffsetY, 1, pixelFormat);
+					NativeBridge.Rotate((byte*)data1.Scan0.ToPointer(), SourceSize, data1.Stride, SourceRect, (byte*)data2.Scan0.ToPointer(), data2.Stride, DestRect, (int)Angle, OffsetX, OffsetY, (int)NativeBridge.BitFlags.One, pixelFormat);
 				} finally {
 					Source.UnlockBits(data1);
 					RotatedImage.UnlockBits(data2);
@@ -846,13 +846,13 @@ public partial class BitmapConverter
 		var format = Bitmap.PixelFormat;
 		
 		if (format == PixelFormat.Format24bppRgb) {
-			if ((Flags & 1) == 0)
+			if ((Flags & (int)FormatFlags.Rgb24Flag) == 0)
 				throw new ArgumentException("Invalid PixelFormat: " + format);
 		} else if (format == PixelFormat.Format32bppArgb || format == PixelFormat.Format32bppRgb || format == PixelFormat.Format32bppPArgb) {
-			if ((Flags & 4) == 0)
+			if ((Flags & (int)FormatFlags.Argb32Flag) == 0)
 				throw new ArgumentException("Invalid PixelFormat: " + format);
 		} else if (format == PixelFormat.Format8bppIndexed) {
-			if ((Flags & 2) == 0)
+			if ((Flags & (int)FormatFlags.Indexed8Flag) == 0)
 				throw new ArgumentException("Invalid PixelFormat: " + format);
 		} else {
 			throw new ArgumentException("Invalid PixelFormat: " + format);

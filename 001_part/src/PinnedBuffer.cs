@@ -44,7 +44,7 @@ public class PinnedBuffer : IDisposable
                 ProcessingGeneralModule.Release(ptr);
             }
         }
-        ptr2 = (NativeContext*)ProcessingGeneralModule.Allocate(32u);
+        ptr2 = (NativeContext*)ProcessingGeneralModule.Allocate((uint)sizeof(NativeContext));
         bool success2 = false;
         try
         {
