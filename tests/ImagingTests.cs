@@ -220,11 +220,11 @@ public class ImagingTests
         byte[] bytes = { 1, 2, 3 };
         var buffer = new PinnedBuffer(bytes);
         bytes[0] = 9;
-        var context = (NativeContext*)ReadField(buffer, "dn");
+        var context = (NativeContext*)ReadField(buffer, "nativeContext");
         Assert.Equal(3, context->Length);
         Assert.Equal(new byte[] { 1, 2, 3 }, new[] { context->Data[0], context->Data[1], context->Data[2] });
         buffer.Dispose();
-        Assert.Equal(IntPtr.Zero, ReadField(buffer, "dn"));
+        Assert.Equal(IntPtr.Zero, ReadField(buffer, "nativeContext"));
         buffer.Dispose();
     }
 

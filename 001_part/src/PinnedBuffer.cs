@@ -3,36 +3,36 @@ using System.Runtime.InteropServices;
 
 public class PinnedBuffer : IDisposable
 {
-    private unsafe NativeContext* dn;
+    private unsafe NativeContext* nativeContext;
 
     public unsafe PinnedBuffer(byte[] b)
     {
-        NativeBuffer* ptr;
-        NativeContext* ptr2;
-        NativeBuffer* ptr3;
-        NativeContext* ptr4;
+        NativeBuffer* record;
+        NativeContext* contextMemory;
+        NativeBuffer* filledRecord;
+        NativeContext* context;
         int length;
         IntPtr source;
         // The array stays pinned until the native context has been built, so the address stored in
         // the record stays valid during that call.
         GCHandle handle = GCHandle.Alloc(b, GCHandleType.Pinned);
-        ptr = (NativeBuffer*)ProcessingGeneralModule.Allocate((uint)sizeof(NativeBuffer));
+        record = (NativeBuffer*)ProcessingGeneralModule.Allocate((uint)sizeof(NativeBuffer));
         bool success = false;
         try
         {
-            if (ptr != null)
+            if (record != null)
             {
                 // The record holds the pinned address as a pointer-sized value and the array
                 // length after it. For example, a 100-byte array stores 100 as its length.
                 source = handle.AddrOfPinnedObject();
                 length = b.Length;
-                ptr->Address = (byte*)source.ToPointer();
-                ptr->Length = length;
-                ptr3 = ptr;
+                record->Address = (byte*)source.ToPointer();
+                record->Length = length;
+                filledRecord = record;
             }
             else
             {
-                ptr3 = null;
+                filledRecord = null;
             }
             success = true;
         }
@@ -41,20 +41,20 @@ public class PinnedBuffer : IDisposable
             // This runs only when the try block threw before success was set.
             if (!success)
             {
-                ProcessingGeneralModule.Release(ptr);
+                ProcessingGeneralModule.Release(record);
             }
         }
-        ptr2 = (NativeContext*)ProcessingGeneralModule.Allocate((uint)sizeof(NativeContext));
+        contextMemory = (NativeContext*)ProcessingGeneralModule.Allocate((uint)sizeof(NativeContext));
         bool success2 = false;
         try
         {
-            if (ptr2 != null)
+            if (contextMemory != null)
             {
-                ptr4 = ProcessingGeneralModule.ConstructContext(ptr2, ptr3);
+                context = ProcessingGeneralModule.ConstructContext(contextMemory, filledRecord);
             }
             else
             {
-                ptr4 = null;
+                context = null;
             }
             success2 = true;
         }
@@ -62,44 +62,44 @@ public class PinnedBuffer : IDisposable
         {
             if (!success2)
             {
-                ProcessingGeneralModule.Release(ptr2);
+                ProcessingGeneralModule.Release(contextMemory);
             }
         }
-        // dn is null when either allocation returned null, and after Dispose. DestroyNative and
-        // Dispose2 both check for this.
-        dn = ptr4;
-        // The pin and the record are released only after ProcessingGeneralModule.ConstructContext(ptr2, ptr3) has returned.
+        // nativeContext is null when either allocation returned null, and after Dispose.
+        // DestroyNative and Dispose(bool) both check for this.
+        nativeContext = context;
+        // The pin and the record are released only after ProcessingGeneralModule.ConstructContext(contextMemory, filledRecord) has returned.
         handle.Free();
-        ProcessingGeneralModule.Release(ptr3);
+        ProcessingGeneralModule.Release(filledRecord);
     }
 
     private unsafe void DestroyNative()
     {
-        NativeContext* ptr = dn;
-        if (ptr != null)
+        NativeContext* context = nativeContext;
+        if (context != null)
         {
-            ProcessingGeneralModule.DestructContext(ptr);
-            ProcessingGeneralModule.Release(ptr);
+            ProcessingGeneralModule.DestructContext(context);
+            ProcessingGeneralModule.Release(context);
         }
     }
 
-    protected unsafe virtual void Dispose2([MarshalAs(UnmanagedType.U1)] bool dispose)
+    protected unsafe virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool dispose)
     {
         if (dispose)
         {
-            NativeContext* ptr = dn;
-            if (ptr != null)
+            NativeContext* context = nativeContext;
+            if (context != null)
             {
-                ProcessingGeneralModule.DestructContext(ptr);
-                ProcessingGeneralModule.Release(ptr);
-                dn = null;
+                ProcessingGeneralModule.DestructContext(context);
+                ProcessingGeneralModule.Release(context);
+                nativeContext = null;
             }
         }
     }
 
     public void Dispose()
     {
-        Dispose2(dispose: true);
+        Dispose(dispose: true);
         GC.SuppressFinalize(this);
     }
 }
