@@ -236,10 +236,10 @@ namespace CalvoLio.libCalvoLio.Tools
             // The placeholder text in the password box marks a saved hash that stands in for the
             // real password; editing the box or unchecking the option drops back to a plain e-mail
             // and password login.
-            bool unHashedLogin = checkBoxRemember.Checked && _savedAccount!=null && textBoxPassword.Text.Equals(PASSWORD_PLACEHOLDER);
+            bool hashLogin = checkBoxRemember.Checked && _savedAccount!=null && textBoxPassword.Text.Equals(PASSWORD_PLACEHOLDER);
             try
             {
-                if (unHashedLogin)
+                if (hashLogin)
                 {
                     // The saved account carries the user ID and hash, so the combo box text is not
                     // used on this path.
@@ -273,7 +273,7 @@ namespace CalvoLio.libCalvoLio.Tools
                 this.Enabled = true;
                 // Only a password login writes a record, and it becomes the default account,
                 // storing the hash only when "Remember Me" is checked.
-                if (!unHashedLogin)
+                if (!hashLogin)
                 {
                     //If they logged in using a hash, they already have a saved account record
                     //which they might even want to mark here. Otherwise, save this here.
