@@ -1,5 +1,5 @@
 // Stand-in for the CalvoLio photo service, which cannot be had here: a small in-memory server
-// answering the calls of the client library (002_CalvoLiolibCalvoLio) on 127.0.0.1.
+// answering the calls of the client library (src/CalvoLio/libCalvoLio) on 127.0.0.1.
 // Start: mono out/stub/CalvoLioStub.exe PORT, then point CALVOLIO_API_URL at the address it prints.
 // Accounts come from accounts.json beside it; everything else lives in memory until it stops.
 // Albums belong to a category only, so the tree's subcategories hold no albums.
